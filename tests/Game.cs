@@ -50,8 +50,8 @@ public class Potion
 }
 
 /// <summary>
-/// Writes the sheets into a temporary folder and registers both hooks before the first use of CSV,
-/// as the game does. Requested records every file name that the loader was asked for.
+/// Keeps the sheets in memory (Files) and registers both hooks before the first use of CSV, as
+/// the game does. Requested records every file name that the loader was asked for.
 /// </summary>
 public class Game
 {

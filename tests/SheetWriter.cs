@@ -80,14 +80,15 @@ public static class SheetWriter
         foreach (var text in strings)
             writer.Write(text);
         writer.Flush();
+        var bodyBytes = body.ToArray();
 
         var sheet = new MemoryStream();
         var header = new BinaryWriter(sheet);
         header.Write(Encoding.ASCII.GetBytes("N2"));
         header.Write(new DateTime(2026, 1, 1).ToBinary());
         header.Write(new byte[] { 1, 0, 0, 0 });
-        header.Write(MD5.HashData(body.ToArray()));
-        header.Write(body.ToArray());
+        header.Write(MD5.HashData(bodyBytes));
+        header.Write(bodyBytes);
         return sheet.ToArray();
     }
 
