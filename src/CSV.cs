@@ -709,6 +709,6 @@ public static class CSV
         if (LogQueue.Contains(message)) return;
 
         LogQueue.Enqueue(message);
-        Debug.LogWarning(message);
+        Debug.LogError(message);
     }
 }

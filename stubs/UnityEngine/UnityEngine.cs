@@ -38,6 +38,11 @@ namespace UnityEngine
         {
             Console.WriteLine(message);
         }
+
+        public static void LogError(object message)
+        {
+            Console.WriteLine(message);
+        }
     }
 
     public static class Resources
