@@ -112,8 +112,8 @@ public class CSVSheet
         {
             // Input shorter than 30 bytes fails before this point, because ReadBytes returns fewer
             // bytes than asked and the token or checksum checks fail.
-            byte[] hashString = md5.ComputeHash(bytes, 30, bytes.Length - 30);
-            if (!this.checksum.SequenceEqual(hashString))
+            byte[] hash = md5.ComputeHash(bytes, 30, bytes.Length - 30);
+            if (!this.checksum.SequenceEqual(hash))
             {
                 throw new Exception("Wrong Checksum");
             }
@@ -133,22 +133,22 @@ public class CSVSheet
 
         int count = binaryReader.ReadInt32();
         indexTable = new Dictionary<uint, uint>(count);
-        for (int index = 0; index < count; index++)
+        for (int i = 0; i < count; i++)
         {
-            uint id   = binaryReader.ReadUInt32();
-            uint temp = binaryReader.ReadUInt32();
+            uint key  = binaryReader.ReadUInt32();
+            uint cell = binaryReader.ReadUInt32();
             // Add throws on a duplicate key, so a corrupt file with repeated cells fails
             // construction.
-            indexTable.Add(id, temp);
+            indexTable.Add(key, cell);
         }
 
         arrayIndexTable = new uint[binaryReader.ReadInt32()][];
-        for (int index = 0; index < arrayIndexTable.Length; index++)
+        for (int i = 0; i < arrayIndexTable.Length; i++)
         {
-            arrayIndexTable[index] = new uint[binaryReader.ReadInt32()];
-            for (int index1 = 0; index1 < arrayIndexTable[index].Length; index1++)
+            arrayIndexTable[i] = new uint[binaryReader.ReadInt32()];
+            for (int j = 0; j < arrayIndexTable[i].Length; j++)
             {
-                arrayIndexTable[index][index1] = binaryReader.ReadUInt32();
+                arrayIndexTable[i][j] = binaryReader.ReadUInt32();
             }
         }
 
@@ -186,10 +186,10 @@ public class CSVSheet
         // For example, column 2 and id 15 give 0x0200000F. Ids must stay below 2^24 or they spill
         // into the column byte.
         uint index = (Convert.ToUInt32(sheetRecord) << 24) + (uint)id;
-        if (this.indexTable.TryGetValue(index, out var tableType))
+        if (this.indexTable.TryGetValue(index, out var value))
         {
-            uint arrayIndex = tableType & INDEX_FILTER;
-            CSVCellType type = (CSVCellType)(tableType & TYPE_FILTER);
+            uint arrayIndex = value & INDEX_FILTER;
+            CSVCellType type = (CSVCellType)(value & TYPE_FILTER);
 
             if (typeof(T).IsArray && type == CSVCellType.Array)
             {
@@ -200,35 +200,35 @@ public class CSVSheet
                 }
                 
                 Array array = Array.CreateInstance(elementType, this.arrayIndexTable[arrayIndex].Length);
-                for (int index1 = 0; index1 < array.Length; index1++)
+                for (int i = 0; i < array.Length; i++)
                 {
                     // type is reused for each element's own tag; elements of one array may have
                     // different types.
-                    type = (CSVCellType)(this.arrayIndexTable[arrayIndex][index1] & TYPE_FILTER);
+                    type = (CSVCellType)(this.arrayIndexTable[arrayIndex][i] & TYPE_FILTER);
                     switch (type)
                     {
                         case CSVCellType.Number:
                             array.SetValue(
                                 Convert.ChangeType(
-                                    this.doubleArray[(int)(this.arrayIndexTable[arrayIndex][index1] & INDEX_FILTER)],
-                                    elementType), index1);
+                                    this.doubleArray[(int)(this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER)],
+                                    elementType), i);
                             break;
                         case CSVCellType.Text:
                             array.SetValue(
                                 Convert.ChangeType(
-                                    this.stringArray[(int)(this.arrayIndexTable[arrayIndex][index1] & INDEX_FILTER)],
-                                    elementType), index1);
+                                    this.stringArray[(int)(this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER)],
+                                    elementType), i);
                             break;
                         case CSVCellType.IntValue:
                             array.SetValue(
-                                Convert.ChangeType(this.arrayIndexTable[arrayIndex][index1] & INDEX_FILTER, elementType),
-                                index1);
+                                Convert.ChangeType(this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER, elementType),
+                                i);
                             break;
                         case CSVCellType.CompressedText:
                             array.SetValue(
                                 Convert.ChangeType(
                                     CompressionHelper.DecompressString(
-                                        this.stringArray[(int)(this.arrayIndexTable[arrayIndex][index1] & INDEX_FILTER)]), elementType), index1);
+                                        this.stringArray[(int)(this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER)]), elementType), i);
                             break;
                         default:
                             return ErrorCode<T>(sheetRecord, id);
@@ -361,25 +361,25 @@ public class CSVSheet
 
         if (this.indexTable.TryGetValue(index, out var value)  && (value & TYPE_FILTER) == (int)CSVCellType.Array)
         {
-            uint temp     = value & INDEX_FILTER;
-            int[] integer = new int[this.arrayIndexTable[temp].Length];
+            uint arrayIndex = value & INDEX_FILTER;
+            int[] ints      = new int[this.arrayIndexTable[arrayIndex].Length];
 
-            for (int i = 0; i < integer.Length; i++)
+            for (int i = 0; i < ints.Length; i++)
             {
-                switch ((CSVCellType)(this.arrayIndexTable[temp][i] & TYPE_FILTER))
+                switch ((CSVCellType)(this.arrayIndexTable[arrayIndex][i] & TYPE_FILTER))
                 {
                     case CSVCellType.Number:
-                        integer[i] = (int)this.doubleArray[this.arrayIndexTable[temp][i] & INDEX_FILTER];
+                        ints[i] = (int)this.doubleArray[this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER];
                         break;
                     case CSVCellType.IntValue:
-                        integer[i] = (int)(this.arrayIndexTable[temp][i] & INDEX_FILTER);
+                        ints[i] = (int)(this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER);
                         break;
                     default:
                         return ErrorCode<int[]>(sheetRecord, id);
                 }
             }
 
-            return integer;
+            return ints;
         }
         else if (id >= this.min && id <= this.max)
         {
@@ -395,18 +395,18 @@ public class CSVSheet
 
         if (this.indexTable.TryGetValue(index, out var value)  && (value & TYPE_FILTER) == (int)CSVCellType.Array)
         {
-            uint temp   = value & INDEX_FILTER;
-            float[] arr = new float[this.arrayIndexTable[temp].Length];
+            uint arrayIndex = value & INDEX_FILTER;
+            float[] arr     = new float[this.arrayIndexTable[arrayIndex].Length];
 
             for (int i = 0; i < arr.Length; i++)
             {
-                switch ((CSVCellType)(this.arrayIndexTable[temp][i] & TYPE_FILTER))
+                switch ((CSVCellType)(this.arrayIndexTable[arrayIndex][i] & TYPE_FILTER))
                 {
                     case CSVCellType.Number:
-                        arr[i] = (float)this.doubleArray[this.arrayIndexTable[temp][i] & INDEX_FILTER];
+                        arr[i] = (float)this.doubleArray[this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER];
                         break;
                     case CSVCellType.IntValue:
-                        arr[i] = (float)(this.arrayIndexTable[temp][i] & INDEX_FILTER);
+                        arr[i] = this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER;
                         break;
                     default:
                         return ErrorCode<float[]>(sheetRecord, id);
@@ -429,18 +429,18 @@ public class CSVSheet
 
         if (this.indexTable.TryGetValue(index, out var value)  && (value & TYPE_FILTER) == (int)CSVCellType.Array)
         {
-            uint temp      = value & INDEX_FILTER;
-            double[] array = new double[this.arrayIndexTable[temp].Length];
+            uint arrayIndex = value & INDEX_FILTER;
+            double[] array  = new double[this.arrayIndexTable[arrayIndex].Length];
 
             for (int i = 0; i < array.Length; i++)
             {
-                switch ((CSVCellType)(this.arrayIndexTable[temp][i] & TYPE_FILTER))
+                switch ((CSVCellType)(this.arrayIndexTable[arrayIndex][i] & TYPE_FILTER))
                 {
                     case CSVCellType.Number:
-                        array[i] = this.doubleArray[this.arrayIndexTable[temp][i] & INDEX_FILTER];
+                        array[i] = this.doubleArray[this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER];
                         break;
                     case CSVCellType.IntValue:
-                        array[i] = this.arrayIndexTable[temp][i] & INDEX_FILTER;
+                        array[i] = this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER;
                         break;
                     default:
                         return ErrorCode<double[]>(sheetRecord, id);
@@ -463,18 +463,18 @@ public class CSVSheet
 
         if (this.indexTable.TryGetValue(index, out var value) && (value & TYPE_FILTER) == (int)CSVCellType.Array)
         {
-            uint temp       = value & INDEX_FILTER;
-            string[] result = new string[this.arrayIndexTable[temp].Length];
+            uint arrayIndex = value & INDEX_FILTER;
+            string[] result = new string[this.arrayIndexTable[arrayIndex].Length];
 
             for (int i = 0; i < result.Length; i++)
             {
-                switch ((CSVCellType)(this.arrayIndexTable[temp][i] & TYPE_FILTER))
+                switch ((CSVCellType)(this.arrayIndexTable[arrayIndex][i] & TYPE_FILTER))
                 {
                     case CSVCellType.Text:
-                        result[i] = this.stringArray[this.arrayIndexTable[temp][i] & INDEX_FILTER];
+                        result[i] = this.stringArray[this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER];
                         break;
                     case CSVCellType.CompressedText:
-                        result[i] = CompressionHelper.DecompressString(this.stringArray[this.arrayIndexTable[temp][i] & INDEX_FILTER]);
+                        result[i] = CompressionHelper.DecompressString(this.stringArray[this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER]);
                         break;
                     default:
                         return ErrorCode<string[]>(sheetRecord, id);
@@ -502,54 +502,54 @@ public class CSVSheet
         uint recordIndex = (uint)((int)(object)sheetRecord << 24);
 
         Type tableType = typeof(T);
-        foreach (KeyValuePair<uint, uint> i in indexTable)
+        foreach (KeyValuePair<uint, uint> cell in indexTable)
         {
             // The low 24 bits are the row id, matching the packing used by Get.
-            int id = (int)i.Key & 0xFFFFFF;
+            int id = (int)cell.Key & 0xFFFFFF;
             try
             {
                 // Every key in the sheet is visited and filtered here, so cost grows with the
                 // whole sheet, not with the column.
-                if (recordIndex == (i.Key & 0xFF000000))
+                if (recordIndex == (cell.Key & 0xFF000000))
                 {
-                    switch ((CSVCellType)(i.Value & TYPE_FILTER))
+                    switch ((CSVCellType)(cell.Value & TYPE_FILTER))
                     {
                         case CSVCellType.Number:
-                            table.Add(id, (T)Convert.ChangeType(this.doubleArray[(int)(i.Value & INDEX_FILTER)], tableType));
+                            table.Add(id, (T)Convert.ChangeType(this.doubleArray[(int)(cell.Value & INDEX_FILTER)], tableType));
                             break;
                         case CSVCellType.Text:
-                            table.Add(id, (T)Convert.ChangeType(this.stringArray[(int)(i.Value & INDEX_FILTER)], tableType));
+                            table.Add(id, (T)Convert.ChangeType(this.stringArray[(int)(cell.Value & INDEX_FILTER)], tableType));
                             break;
                         case CSVCellType.IntValue:
-                            table.Add(id, (T)Convert.ChangeType(i.Value & INDEX_FILTER, tableType));
+                            table.Add(id, (T)Convert.ChangeType(cell.Value & INDEX_FILTER, tableType));
                             break;
                         case CSVCellType.CompressedText:
-                            table.Add(id, (T)Convert.ChangeType(CompressionHelper.DecompressString(this.stringArray[(int)(i.Value & INDEX_FILTER)]), tableType));
+                            table.Add(id, (T)Convert.ChangeType(CompressionHelper.DecompressString(this.stringArray[(int)(cell.Value & INDEX_FILTER)]), tableType));
                             break;
                         case CSVCellType.Array:
-                            uint temp = i.Value & INDEX_FILTER;
+                            uint arrayIndex = cell.Value & INDEX_FILTER;
                             CSVCellType type;
 
                             // GetElementType is null when T is not an array type. CreateInstance
                             // then throws, which the catch below turns into a logged null.
                             Type elementType = tableType.GetElementType();
-                            Array array = Array.CreateInstance(elementType, this.arrayIndexTable[temp].Length);
-                            for (int index1 = 0; index1 < array.Length; index1++)
+                            Array array = Array.CreateInstance(elementType, this.arrayIndexTable[arrayIndex].Length);
+                            for (int i = 0; i < array.Length; i++)
                             {
-                                type = (CSVCellType)(this.arrayIndexTable[temp][index1] & TYPE_FILTER);
+                                type = (CSVCellType)(this.arrayIndexTable[arrayIndex][i] & TYPE_FILTER);
                                 switch (type)
                                 {
                                     case CSVCellType.Number:
-                                        array.SetValue(Convert.ChangeType(this.doubleArray[(int)(this.arrayIndexTable[temp][index1] & INDEX_FILTER)], elementType), index1);
+                                        array.SetValue(Convert.ChangeType(this.doubleArray[(int)(this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER)], elementType), i);
                                         break;
                                     case CSVCellType.Text:
-                                        array.SetValue(Convert.ChangeType(this.stringArray[(int)(this.arrayIndexTable[temp][index1] & INDEX_FILTER)], elementType), index1);
+                                        array.SetValue(Convert.ChangeType(this.stringArray[(int)(this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER)], elementType), i);
                                         break;
                                     case CSVCellType.IntValue:
-                                        array.SetValue(Convert.ChangeType(this.arrayIndexTable[temp][index1] & INDEX_FILTER, elementType), index1);
+                                        array.SetValue(Convert.ChangeType(this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER, elementType), i);
                                         break;
                                     case CSVCellType.CompressedText:
-                                        array.SetValue(Convert.ChangeType(CompressionHelper.DecompressString(this.stringArray[(int)(this.arrayIndexTable[temp][index1] & INDEX_FILTER)]), elementType), index1);
+                                        array.SetValue(Convert.ChangeType(CompressionHelper.DecompressString(this.stringArray[(int)(this.arrayIndexTable[arrayIndex][i] & INDEX_FILTER)]), elementType), i);
                                         break;
                                     default:
                                         return ErrorCode<Dictionary<int, T>>(sheetRecord, id);
@@ -665,9 +665,7 @@ public class CSVSheet
 
     public int GetRow()
     {
-        List<int> idList = this.GetIdList();
-
-        return idList.Count;
+        return this.GetIdList().Count;
     }
 
     /// <summary>
