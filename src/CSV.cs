@@ -93,13 +93,13 @@ public static class CSV
                 continue;
             }
 
-            var _values = Enum.GetValues(type);
-            var records = new Dictionary<string, Enum>(_values.Length);
+            var values = Enum.GetValues(type);
+            var records = new Dictionary<string, Enum>(values.Length);
             var isItem = Enum.IsDefined(itemTypeEnum, sheetName);
 
             // Add throws on a repeated name, so two members of a sheet's enum that share a value
             // (and so print the same name) abort Init.
-            foreach (Enum value in _values)
+            foreach (Enum value in values)
                 records.Add(value.ToString(), value);
 
             _table[sheetNum] = new CSVSheet(Read(sheetName, LanguageUtility.GetLanguageCode()));
@@ -118,7 +118,7 @@ public static class CSV
             // lets getters take a column enum and find its sheet. Boxed values of different enum
             // types never collide, but a duplicate value inside one record enum makes Add throw.
             _sheetNum.Add((Enum)sheetEnum, sheetNum);
-            foreach (Enum value in _values)
+            foreach (Enum value in values)
                 _sheetNum.Add(value, sheetNum);
         }
     }
@@ -447,7 +447,7 @@ public static class CSV
         { "ITEM_PET_PIECE", 131068 },
         { "ITEM_POINT", 131068 },
         { "ITEM_POTION", 131068 },
-        { "ITEM_QUIZ", (0) },
+        { "ITEM_QUIZ", 0 },
         { "ITEM_STAGE", 131068 },
         { "ITEM_TREASURE_BOX", 131068 },
         { "LANGUAGE_TIME_MANAGER", 0 },
@@ -455,16 +455,16 @@ public static class CSV
         { "LOADING_TOOLTIP", 131068 },
         { "MAIL_FORM", 131068 },
         { "MAIL_POLICY", 131068 },
-        { "NICKNAME", (0) },
+        { "NICKNAME", 0 },
         { "NOTICE_POLICY", 131068 },
         { "PARTYPVERAID_STAGE", 131068 },
         { "PARTYPVE_DEFINE", 0 },
         { "PARTYPVE_STAGE", 131068 },
         { "PET_AWAKENING", 0 },
         { "PET_BOARD", 131068 },
-        { "PET_BOOK", (0) },
+        { "PET_BOOK", 0 },
         { "PET_LEVEL", 0 },
-        { "PET_RECOMMEND", (0) },
+        { "PET_RECOMMEND", 0 },
         { "PUSH_POLICY", 131068 },
         { "PVP_DAILY_REWARD", 0 },
         { "PVP_INSIGNIA", 131068 },
@@ -482,7 +482,7 @@ public static class CSV
         { "SHOP_SALES", 131068 },
         { "SKILL_LEVEL", 0 },
         { "STONE_NEWS", 131068 },
-        { "STONE_NEWS_RANKING_REWARD", (0) },
+        { "STONE_NEWS_RANKING_REWARD", 0 },
         { "TT_BT", 131068 },
         { "TT_SYSTEM", 131068 },
         { "TT_UI", 131068 },
@@ -532,12 +532,12 @@ public static class CSV
     {
         if (Application.isPlaying)
         {
-            string localeFolder;
+            string folder;
             if (LocaleSheetInfo.ContainsKey(sheetName) &&
                 (LocaleSheetInfo[sheetName] & (int)CSVType.BattleModule) != 0)
-                localeFolder = "BattleModule/CSV_";
+                folder = "BattleModule/CSV_";
             else
-                localeFolder = "CSV_";
+                folder = "CSV_";
             string localeName;
             if (LocaleSheetInfo.ContainsKey(sheetName) &&
                 (LocaleSheetInfo[sheetName] & (1 << (int)locale + 1)) != 0)
@@ -546,7 +546,7 @@ public static class CSV
                 localeName = string.Empty;
 
             // A null result (no such resource) falls through to return null.
-            var res = CSVAdapter.ResourceLoader(localeFolder + sheetName + localeName + EXTENSION);
+            var res = CSVAdapter.ResourceLoader(folder + sheetName + localeName + EXTENSION);
 
             if (res != null)
                 return res.bytes;
@@ -649,11 +649,11 @@ public static class CSV
     /// </summary>
     public static long GetCheckSum(CSVType type = CSVType.Total)
     {
-        var type2 = CSVUtility.GetType("SheetName");
+        var sheets = CSVUtility.GetType("SheetName");
 
-        if (type2 != null)
+        if (sheets != null)
         {
-            var values = Enum.GetValues(type2);
+            var values = Enum.GetValues(sheets);
             if (values.Length > 0)
             {
                 long checkSum = 0;
